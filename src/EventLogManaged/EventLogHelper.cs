@@ -17,10 +17,9 @@ namespace EventLogManaged
 
       internal static string GetProcessName( )
       {
-         // Both extensions are stripped, so "app.vshost.exe" becomes "app" while the host-process
-         // build still yields a single-extension name; the Replace in SourceName catches any
-         // ".vshost" left over.
-         string processName = Path.GetFileNameWithoutExtension( Path.GetFileNameWithoutExtension( Environment.GetCommandLineArgs()[0] ) );
+         // Only the last extension is stripped, so "app.vshost.exe" becomes "app.vshost"; the
+         // Replace in SourceName removes the ".vshost" left over.
+         string processName = Path.GetFileNameWithoutExtension( Environment.GetCommandLineArgs()[0] );
          return processName;
       }
 
