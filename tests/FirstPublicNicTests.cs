@@ -67,10 +67,10 @@ namespace RalraLor.Tests
 		{
 			// Where AddPrivateMacFromFile(list) looks, its backslashes read as folders (MONO_IOMAP=all).
 			string folder = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData ), "Agilent" );
-			string subFolder = Path.Combine( folder, "Application Services" );
+			string subFolder = Path.Combine( folder, "Application Services" ), file = Path.Combine( subFolder, "privateMAC.txt" );
 			bool folderExisted = Directory.Exists( folder ), subFolderExisted = Directory.Exists( subFolder );
 			Directory.CreateDirectory( subFolder );
-			File.WriteAllText( Path.Combine( subFolder, "privateMAC.txt" ), "02:00:5e:00:00:0a\n" );
+			File.WriteAllText( file, "02:00:5e:00:00:0a\n" );
 			try
 			{
 				ManagementObjectSearcher.Instances = new List<ManagementObject> { Adapter( "02:00:5E:00:00:0A", "192.0.2.1" ), Adapter( "02:00:5E:00:00:0B", "192.0.2.2" ) };
@@ -79,7 +79,7 @@ namespace RalraLor.Tests
 			}
 			finally
 			{
-				File.Delete( Path.Combine( subFolder, "privateMAC.txt" ) );
+				File.Delete( file );
 				if ( !subFolderExisted ) Directory.Delete( subFolder );
 				if ( !folderExisted ) Directory.Delete( folder );
 			}
