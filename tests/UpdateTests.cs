@@ -42,6 +42,15 @@ namespace RalraLor.Tests
 		}
 
 		[Fact]
+		public void StaticAddressWmiRefusesFails( )
+		{
+			Assert.False( ManagedNetworkUtility.Update( false, "192.0.2.300", "255.255.255.0", "192.0.2.254", "192.0.2.53", null, null, null, null ) );
+
+			Assert.Null( adapter["DefaultIPGateway"] );
+			Assert.Null( adapter["DNSServerSearchOrder"] );
+		}
+
+		[Fact]
 		public void DhcpWithNoDnsServerClearsTheSearchOrder( )
 		{
 			Assert.True( ManagedNetworkUtility.Update( false, "192.0.2.7", "255.255.255.0", "192.0.2.254", "192.0.2.53", null, null, null, null ) );

@@ -63,8 +63,10 @@ namespace EventLogManaged
                {
                   if ( s_eventLog == null )
                   {
-                     s_eventLog = new EventLog();
-                     s_eventLog.Source = SourceName;
+                     // Published only once its Source is set, so no thread logs through it without one.
+                     EventLog eventLog = new EventLog();
+                     eventLog.Source = SourceName;
+                     s_eventLog = eventLog;
                   }
                }
                finally

@@ -34,7 +34,7 @@ namespace RalraLor
 			try
 			{
 				// Obtain the management object.
-				oMoniker = Marshal.BindToMoniker( "winmgmts:{impersonationLevel=impersonate}!\\\\\\.\\root\\cimv2" );
+				oMoniker = Marshal.BindToMoniker( "winmgmts:{impersonationLevel=impersonate}!\\\\.\\root\\cimv2" );
 				if ( null == oMoniker )
 				{
 					EventLogHelper.WriteEntry("Failed in EnableDynamicDns obtaining main management object", EventLogEntryType.Error, 1);
@@ -80,6 +80,7 @@ namespace RalraLor
 					// newValue is stored as a DWORD because it is an Int32. Adapters already
 					// handled keep the new value even if a later adapter fails.
 					subKey.SetValue( "RegistrationEnabled", newValue );
+					subKey.Close();
 				}
 			}
 			catch ( TargetInvocationException e )
@@ -306,9 +307,11 @@ namespace RalraLor
 			}
 			catch (ManagementException e)
 			{
-				String error = "Caught Management Exception in the first iteration:/n" + e.Message + Environment.NewLine + e.StackTrace ;
+				String error = "Caught Management Exception in the first iteration:" + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace ;
 				EventLogHelper.WriteEntry(error, EventLogEntryType.Warning, 1);
 			}
+			mgmtCollection1.Dispose();
+			searcher1.Dispose();
 
 			if ((mac1.Length == 0) && (mac2.Length == 0))
 			{
@@ -357,15 +360,27 @@ namespace RalraLor
 				}
 				catch (ManagementException e)
 				{
-					String error = "Caught Management Exception in the second iteration:/n" + e.Message + Environment.NewLine + e.StackTrace;
+					String error = "Caught Management Exception in the second iteration:" + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace;
 					EventLogHelper.WriteEntry(error, EventLogEntryType.Warning, 1);
 				}
+				mgmtCollection2.Dispose();
+				searcher2.Dispose();
 
 				if (mgmtObjects.Count == 0)
 				{
 					EventLogHelper.WriteEntry("Did not find a public NIC.  Management object count is zero", EventLogEntryType.Error, 1);
 				}
 				return mgmtObjects;
+			}
+		}
+
+		// WMI's adapter methods return 0, or 1 where a reboot is needed; any other value is an error.
+		static void InvokeMethodChecked(ManagementObject netCard, String methodName, Object[] methodArgs)
+		{
+			UInt32 returnValue = Convert.ToUInt32(netCard.InvokeMethod(methodName, methodArgs));
+			if (returnValue > 1)
+			{
+				throw new System.InvalidOperationException(String.Format("{0} failed with WMI return value {1}", methodName, returnValue));
 			}
 		}
 
@@ -420,7 +435,7 @@ namespace RalraLor
 						methodArgs = new Object[2];
 						methodArgs[0] = ipAddresses;
 						methodArgs[1] = subnets;
-						netCard.InvokeMethod("EnableStatic", methodArgs);
+						InvokeMethodChecked(netCard, "EnableStatic", methodArgs);
 
 						// Gateway assignment
 						gateways  = new string[1];
@@ -430,12 +445,12 @@ namespace RalraLor
 						metric[0]   = 1;
 						methodArgs[0] = gateways;
 						methodArgs[1] = metric;
-						netCard.InvokeMethod("SetGateways", methodArgs);
+						InvokeMethodChecked(netCard, "SetGateways", methodArgs);
 					}
 				}
 				else
 				{
-					netCard.InvokeMethod("EnableDHCP", null);
+					InvokeMethodChecked(netCard, "EnableDHCP", null);
 				}
 
 				// Configure DNS
@@ -443,7 +458,7 @@ namespace RalraLor
 				{
 					if ( dnsServer1.Length == 0)
 					{
-						netCard.InvokeMethod("SetDNSServerSearchOrder", null);
+						InvokeMethodChecked(netCard, "SetDNSServerSearchOrder", null);
 					}
 					else
 					{
@@ -454,7 +469,7 @@ namespace RalraLor
 						dnsServers[1] = (dnsServer2 == null) ? "" : dnsServer2;
 						methodArgs = new Object[1];
 						methodArgs[0] = dnsServers;
-						netCard.InvokeMethod("SetDNSServerSearchOrder", methodArgs);
+						InvokeMethodChecked(netCard, "SetDNSServerSearchOrder", methodArgs);
 					}
 				}
 
@@ -464,7 +479,7 @@ namespace RalraLor
 					methodArgs = new Object[2];
 					methodArgs[0] = winsServer1;
 					methodArgs[1] = (winsServer2 == null) ? "" : winsServer2;
-					netCard.InvokeMethod("SetWINSServer", methodArgs);
+					InvokeMethodChecked(netCard, "SetWINSServer", methodArgs);
 				}
 			}
 

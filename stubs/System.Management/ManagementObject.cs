@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -46,12 +47,18 @@ namespace System.Management
 			}
 		}
 
-		// Does the method's work on this instance and returns 0, WMI's success value.
+		// Does the method's work on this instance and returns 0, WMI's success value, or WMI's
+		// 70 for an invalid IP address, changing nothing.
 		public object InvokeMethod( string methodName, object[] args )
 		{
+			IPAddress parsed;
 			switch ( methodName )
 			{
 				case "EnableStatic":
+					if ( !( (string[])args[0] ).All( a => IPAddress.TryParse( a, out parsed ) ) )
+					{
+						return 70u;
+					}
 					properties["IPAddress"] = args[0];
 					properties["IPSubnet"] = args[1];
 					properties["DHCPEnabled"] = false;
@@ -90,6 +97,11 @@ namespace System.Management
 		public IEnumerator GetEnumerator( )
 		{
 			return objects.GetEnumerator( );
+		}
+
+		// Nothing to release here, unlike WMI's.
+		public void Dispose( )
+		{
 		}
 	}
 
@@ -131,6 +143,11 @@ namespace System.Management
 				}
 			}
 			return new ManagementObjectCollection( found );
+		}
+
+		// Nothing to release here, unlike WMI's.
+		public void Dispose( )
+		{
 		}
 
 		// One Win32_NetworkAdapterConfiguration for each of this machine's adapters but loopback,
