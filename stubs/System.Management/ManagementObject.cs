@@ -51,11 +51,10 @@ namespace System.Management
 		// 70 for an invalid IP address, changing nothing.
 		public object InvokeMethod( string methodName, object[] args )
 		{
-			IPAddress parsed;
 			switch ( methodName )
 			{
 				case "EnableStatic":
-					if ( !( (string[])args[0] ).All( a => IPAddress.TryParse( a, out parsed ) ) )
+					if ( !( (string[])args[0] ).All( a => IPAddress.TryParse( a, out _ ) ) )
 					{
 						return 70u;
 					}
