@@ -487,7 +487,7 @@ namespace RalraLor
 			if (null != hostName)
 			{
 				IntPtr strPtr = Marshal.StringToHGlobalUni(hostName);
-				var result = Module1.SetComputerNameExHelper((char*)strPtr.ToPointer());
+				var result = NativeMethods.SetComputerNameExHelper((char*)strPtr.ToPointer());
 				// The buffer is freed before the result is checked, so a failure does not leak it.
 				Marshal.FreeHGlobal(strPtr);
 

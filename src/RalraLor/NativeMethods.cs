@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace RalraLor
 {
-	class Module1
+	class NativeMethods
 	{
 		// "kernel32", not "kernel32.dll": Windows loads kernel32.dll for it all the same, while
 		// Mono maps "kernel32.dll" to the runtime itself and so never reaches the stand-in.
