@@ -198,11 +198,11 @@ namespace RalraLor
 			IList<ManagementObject> mgmtObjects = GetManagementObjectsForFirstPublicNic();
 
 			macAddress = string.Empty;
-			foreach( ManagementObject m0 in mgmtObjects )
+			foreach( ManagementObject mgmtObj in mgmtObjects )
 			{
 				// The first adapter with a non-empty address wins. If there are no objects, the
 				// result stays empty.
-				macAddress = ((string)m0["MacAddress"]).ToUpper();
+				macAddress = ((string)mgmtObj["MacAddress"]).ToUpper();
 				if (macAddress.Length > 0)
 				{
 					break;
@@ -221,8 +221,7 @@ namespace RalraLor
 				}
 			}
 			// Return mac-addr sans ':'
-			string result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 
 		public static IList<ManagementObject> GetManagementObjectsForFirstPublicNic()
@@ -230,7 +229,7 @@ namespace RalraLor
 			// Build the list of mac addresses that we want to ignore when an equipment
 			// has more than 1 nic.
 			List<string> privateMacAddresses = null;
-			privateMacAddresses = new List<string>(new List<string>());
+			privateMacAddresses = new List<string>();
 
 			privateMacAddresses.Add("00:30:D3:04:0F:72");
 			privateMacAddresses.Add("00:00:00:00:00:00");
@@ -413,10 +412,8 @@ namespace RalraLor
 			IList<ManagementObject> mgmtObjects = GetManagementObjectsForFirstPublicNic();
 
 			// Iterate thru and turn on/off each entry in the NIC list
-			foreach ( ManagementObject id in mgmtObjects )
+			foreach ( ManagementObject netCard in mgmtObjects )
 			{
-				ManagementObject netCard = id;
-
 				if (dhcp == false)
 				{
 					// Make sure an ipaddress, subnet, and gateway have been confirmed before changing
