@@ -93,7 +93,6 @@ namespace EventLogManaged
       internal static void WriteEntry( string message, EventLogEntryType type, int eventId )
       {
          StringBuilder sb = null;
-         Win32Exception win32Exception = null;
 
          Version version = null;
          version = Assembly.GetExecutingAssembly().GetName().Version;
@@ -111,9 +110,8 @@ namespace EventLogManaged
          {
             // Error 1502 is the only Win32 failure that is swallowed; any other native error is
             // rethrown to the caller.
-            win32Exception = e;
             int error_SourceDoesNotExist = 1502;
-            if ( win32Exception.NativeErrorCode != error_SourceDoesNotExist ) throw;
+            if ( e.NativeErrorCode != error_SourceDoesNotExist ) throw;
          }
          catch (System.Security.SecurityException )
          {
