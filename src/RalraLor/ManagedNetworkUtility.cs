@@ -24,7 +24,6 @@ namespace RalraLor
 		{
 			Object oMoniker = null;
 			Object nwAdapters = null;
-			Object ipConfig = null;
 			Object netCard = null;
 			string settingID = null;
 			String settingIDKey = null;
@@ -101,7 +100,6 @@ namespace RalraLor
 		{   // iterate through all network connections, return true if we find the connection
 			// and if auto ip is enabled on it
 			String error;
-			NetworkInterface item;
 			NetworkInterface[] nics;
 			string address;
 
@@ -151,7 +149,6 @@ namespace RalraLor
 		public static bool AddPrivateMacFromFile( List<string> privateMacAddresses, string fileName )
 		{
 			String macAddress;		// temporary hold value to determine what type of mac address we have
-			String errorString;		// temporary string for error messages
 
 			if (File.Exists(fileName) == true)
 			{   // If we can read the file, add the value and return true
